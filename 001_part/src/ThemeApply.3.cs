@@ -1,0 +1,2 @@
+internal static partial class ThemeApply {
+}
