@@ -4,7 +4,6 @@
  * search finds nothing.
  */
 using System.Collections;
-using System.Collections.Generic;
 
 namespace System.Windows.Automation {
     public enum TreeScope { Element = 1, Children = 2, Descendants = 4 }
@@ -25,9 +24,8 @@ namespace System.Windows.Automation {
     }
 
     public sealed class AutomationElementCollection : IEnumerable {
-        private readonly List<AutomationElement> items = new List<AutomationElement>();
-        public int Count { get { return items.Count; } }
-        public IEnumerator GetEnumerator() { return items.GetEnumerator(); }
+        public int Count { get { return 0; } }
+        public IEnumerator GetEnumerator() { return new AutomationElement[0].GetEnumerator(); }
     }
 
     public sealed class AutomationElement {
