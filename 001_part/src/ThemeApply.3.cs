@@ -1,2 +1,0 @@
-internal static partial class ThemeApply {
-}
