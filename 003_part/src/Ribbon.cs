@@ -41,7 +41,7 @@ internal class Ribbon {
     /// Set once in Main from the process name; RibbonState, Load and State all read it implicitly,
     /// so it must be set before they run.
     /// </summary>
-    private static int index;
+    private static int index = -1;
 
     [DllImport("user32.dll")] private static extern uint GetWindowThreadProcessId(IntPtr handle, out int pid);
     [DllImport("user32.dll")] private static extern IntPtr GetForegroundWindow();
