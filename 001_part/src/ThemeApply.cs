@@ -1,8 +1,7 @@
 /*
  * Static helpers decode Base64 UTF-8 text, convert hex colours to OLE integers, and normalise file
  * URIs or paths to backslash form.
- */
-/*
+ *
  * Restyles the open PowerPoint deck from a nine-line request and returns JSON counts, or "{}" when
  * any check or call fails. Run decodes the payload and checks the style name, three hex colours,
  * slide count, first and last slide IDs and file path against the active presentation, then walks

@@ -13,7 +13,7 @@ internal static class OfficeProfile {
     internal static int Install(string dir) {
         try {
             string manifest = Path.Combine(dir, "manifest.xml");
-            Registry.SetValue(@"HKEY_CURRENT_USER\Software\Microsoft\Office\16.0\WEF\Developer", "19bd6f06-9bc6-4a22-808d-fd5d3c79f2e5", manifest);
+            Registry.SetValue(@"HKEY_CURRENT_USER\Software\Microsoft\Office\16.0\WEF\Developer", Ribbon.Addin, manifest);
             File.WriteAllText(Path.Combine(dir, "Office-profile.txt"), "插件清单  " + manifest + Environment.NewLine + "注册用户  " + Environment.UserName + Environment.NewLine + "注册时间  " + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));
             return 0;
         } catch (Exception) { return 1; }

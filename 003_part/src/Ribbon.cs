@@ -35,7 +35,7 @@ internal class Ribbon {
         "F7-5C-84-C7-5A-5D-86-4B-83-03-FF-D9-15-C6-90-63-AA-BC-23-62-8B-02-92-FA-36-D3-6A-EB-2B-56-C5-4B",
         "8E-13-62-7B-6B-81-97-5D-42-68-20-26-A7-F9-DF-AF-E2-F0-60-6A-64-05-26-0C-F7-E6-90-84-8A-B7-32-C8"
     };
-    private const string Addin = "19bd6f06-9bc6-4a22-808d-fd5d3c79f2e5";
+    internal const string Addin = "19bd6f06-9bc6-4a22-808d-fd5d3c79f2e5";
     private const string Version = "2.37.0";
     /// <summary>
     /// Set once in Main from the process name; RibbonState, Load and State all read it implicitly,
