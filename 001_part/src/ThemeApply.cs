@@ -15,7 +15,7 @@ using System.Text;
 using System.Text.RegularExpressions;
 using System.Runtime.InteropServices;
 
-internal static partial class ThemeApply {
+internal static class ThemeApply {
     static string Decode(string s) { return Encoding.UTF8.GetString(Convert.FromBase64String(s)); }
     /// <summary>
     /// Example: "FF0000" gives 255, because OLE colour integers keep red in the lowest byte.
@@ -46,10 +46,10 @@ internal static partial class ThemeApply {
             // Restyling is refused while a slide show or protected view window is open.
             if (app.SlideShowWindows.Count != 0 || app.ProtectedViewWindows.Count != 0) return "{}";
             dynamic active = app.ActivePresentation;
-            int slideIndex = (int)active.Slides.Count;
-            if (slideIndex < 1 || slideIndex.ToString() != p[4]
+            int slideCount = (int)active.Slides.Count;
+            if (slideCount < 1 || slideCount.ToString() != p[4]
                 || active.Slides[1].SlideID.ToString() != p[5]
-                || active.Slides[slideIndex].SlideID.ToString() != p[6])
+                || active.Slides[slideCount].SlideID.ToString() != p[6])
                 return "{}";
             string requestedPath = PathName(p[8]);
             // Both paths go through PathName before an ordinal case-insensitive compare, and an
@@ -63,7 +63,7 @@ internal static partial class ThemeApply {
             int applied = 0, labels = 0, skipped = 0;
             // Group this apply into a single undo entry.
             app.StartNewUndoEntry();
-            for (int i = 1; i <= slideIndex; i++)
+            for (int i = 1; i <= slideCount; i++)
             {
                 dynamic slide = active.Slides[i];
                 int count = (int)slide.Shapes.Count;
@@ -103,12 +103,12 @@ internal static partial class ThemeApply {
                             // A series whose type differs from the chart's, or one off axis group
                             // 1 outside the 5/-4120 pair, marks the chart mixed, and it is skipped
                             // unchanged.
-                            dynamic charts = chart.SeriesCollection();
+                            dynamic series = chart.SeriesCollection();
                             bool safe = true;
-                            for (int c = 1; c <= charts.Count; c++)
+                            for (int c = 1; c <= series.Count; c++)
                             {
-                                if (charts.Item(c).ChartType != originalType
-                                    || (originalType != 5 && originalType != -4120 && charts.Item(c).AxisGroup != 1))
+                                if (series.Item(c).ChartType != originalType
+                                    || (originalType != 5 && originalType != -4120 && series.Item(c).AxisGroup != 1))
                                     safe = false;
                             }
                             if (!safe)
@@ -123,9 +123,9 @@ internal static partial class ThemeApply {
                             // coloured through the line and the 51/57 pair through the fill.
                             if (originalType != 5 && originalType != -4120)
                             {
-                                for (int c = 1; c <= Math.Min(2, (int)charts.Count); c++)
+                                for (int c = 1; c <= Math.Min(2, (int)series.Count); c++)
                                 {
-                                    dynamic fmt = charts.Item(c).Format;
+                                    dynamic fmt = series.Item(c).Format;
                                     if (originalType == 4 || originalType == 65)
                                         fmt.Line.ForeColor.RGB = c == 1 ? soft : grid;
                                     else
