@@ -100,7 +100,7 @@ internal sealed class AvatarWindow : Form {
             string answer;
             try { answer = Command(q["op"], q["id"], q["request"], q["host"], q["payload"]); } catch (Exception) { answer = "{\"error\":\"failed\"}"; }
             byte[] body = Encoding.UTF8.GetBytes(answer);
-            c.Response.AddHeader("Access-Control-Allow-Origin", "https://office.hub.example");
+            c.Response.AddHeader("Access-Control-Allow-Origin", LoginWindow.Origin);
             c.Response.ContentType = "application/json";
             c.Response.OutputStream.Write(body, 0, body.Length);
             c.Response.Close();

@@ -108,7 +108,7 @@ internal sealed class LoginWindow : Form
 
     private static readonly System.Web.Script.Serialization.JavaScriptSerializer Json =
         new System.Web.Script.Serialization.JavaScriptSerializer();
-    private const string Origin = "https://office.hub.example";
+    internal const string Origin = "https://office.hub.example";
     private readonly Microsoft.Web.WebView2.WinForms.WebView2 web;
     private readonly string request;
     private readonly Action<string> report;
@@ -278,12 +278,12 @@ internal sealed class LoginWindows
                         if (!entries.ContainsKey(id)) return;
                         attempt.Window = new LoginWindow(request,
                             host,
-                            new Action<string>(result =>
+                            result =>
                             {
                                 // The callback runs on the UI thread while Command reads Result
                                 // under the same lock from other threads.
                                 lock (entries) attempt.Result = result;
-                            }));
+                            });
                         attempt.Window.Present(host);
                     }
                 }));

@@ -87,7 +87,7 @@ internal class Ribbon {
     /// </summary>
     private static void Report() {
         var text = new StringBuilder();
-        text.AppendLine("AI分身办公 2.37.0  ·  本机加载诊断");
+        text.AppendLine("AI分身办公 " + Version + "  ·  本机加载诊断");
         var profile = Path.Combine(dir, "Office-profile.txt");
         if(File.Exists(profile)) text.AppendLine(File.ReadAllText(profile));
         text.AppendLine("检测时间  " + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));
@@ -126,7 +126,7 @@ internal class Ribbon {
         var tabs = new PropertyCondition(AutomationElement.ControlTypeProperty, ControlType.TabItem);
         var foreground = GetForegroundWindow();
         foreach(AutomationElement frame in frames) {
-            if(frame.Current.ClassName != Ribbon.frames[Ribbon.index]) continue;
+            if(frame.Current.ClassName != Ribbon.frames[index]) continue;
             var h = (IntPtr)frame.Current.NativeWindowHandle;
             // When this process owns the foreground window, only that frame is examined; if
             // another process is in front, every frame of this process stays eligible.
@@ -194,9 +194,9 @@ internal class Ribbon {
         if(index == 2 && (!application.Ready || !application.Interactive)) { State("busy"); return 5; }
         var target = application.ActiveWindow; if(target == null) return 4;
         var expected = Resource(index);
-        var solutionProbe = index == 0 ? application.ActivePresentation : index == 1 ? application.ActiveDocument : application.ActiveWorkbook;
-        if(solutionProbe == null) return 4;
-        string opened = (string)solutionProbe.FullName;
+        var document = index == 0 ? application.ActivePresentation : index == 1 ? application.ActiveDocument : application.ActiveWorkbook;
+        if(document == null) return 4;
+        string opened = (string)document.FullName;
         // If the active file is the starter itself, the run stops rather than opening it again.
         if(string.Equals(opened, expected, StringComparison.OrdinalIgnoreCase)) { State("starter"); return 4; }
         if(index != 0) {
@@ -212,15 +212,15 @@ internal class Ribbon {
         // Focus is checked again just before opening, since the user may have switched windows
         // during the checks above.
         if(GetForegroundWindow() != frame || Owner(frame) != id) { State("inactive"); return 4; }
-        object opened_solution = null;
+        dynamic starter = null;
         try {
             State("loading");
-            if(index == 0) opened_solution = application.Presentations.Open(expected, -1, -1, -1);
-            else if(index == 1) opened_solution = application.Documents.Open(FileName: expected, ConfirmConversions: false, ReadOnly: true, AddToRecentFiles: false, Visible: true);
-            else opened_solution = application.Workbooks.Open(Filename: expected, UpdateLinks: 0, ReadOnly: true, IgnoreReadOnlyRecommended: true, AddToMru: false);
+            if(index == 0) starter = application.Presentations.Open(expected, -1, -1, -1);
+            else if(index == 1) starter = application.Documents.Open(FileName: expected, ConfirmConversions: false, ReadOnly: true, AddToRecentFiles: false, Visible: true);
+            else starter = application.Workbooks.Open(Filename: expected, UpdateLinks: 0, ReadOnly: true, IgnoreReadOnlyRecommended: true, AddToMru: false);
             // The starter's window state is changed and the user's original window is reactivated,
             // errors ignored, so the user's document stays in front.
-            try { if(index==0) ((dynamic)opened_solution).Windows[1].WindowState=2; } catch { }
+            try { if(index==0) starter.Windows[1].WindowState=2; } catch { }
             try { target.Activate(); } catch { }
             // Waits up to 16 × 500 ms = 8 s, probes the ribbon only from the sixth pass (after 3
             // s) and stops early once the tab appears.
@@ -231,10 +231,10 @@ internal class Ribbon {
         } finally {
             // Closing is retried up to six times, 400 ms apart, and the first success breaks out
             // of the loop.
-            if(opened_solution != null) for(int i = 0; i < 6; i++) try {
-                if(index == 0) ((dynamic)opened_solution).Close();
-                else if(index == 1) ((dynamic)opened_solution).Close(SaveChanges: 0);
-                else ((dynamic)opened_solution).Close(SaveChanges: false);
+            if(starter != null) for(int i = 0; i < 6; i++) try {
+                if(index == 0) starter.Close();
+                else if(index == 1) starter.Close(SaveChanges: 0);
+                else starter.Close(SaveChanges: false);
                 break;
             } catch { System.Threading.Thread.Sleep(400); }
         }
